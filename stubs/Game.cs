@@ -18,7 +18,6 @@ public class MycoModAttribute : Attribute
 [Flags]
 public enum ModFlags
 {
-    None = 0,
     IsClientSide = 1,
 }
 
