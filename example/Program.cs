@@ -24,7 +24,6 @@ while ((line = Console.ReadLine()) != null)
 
     Console.WriteLine("> " + line);
     var gear = player.gear.Find(g => g.Gear.Info.Name == words.ElementAtOrDefault(1));
-    var slots = new ModuleEquipSlots { target = gear?.Gear };
     switch (words[0])
     {
         case "gear":
@@ -35,11 +34,11 @@ while ((line = Console.ReadLine()) != null)
             player.data[0].Add(new UpgradeInfo { Instances = { joined[^1] } });
             break;
         case "equip":
-            slots.Equip(int.Parse(words[2]), words.Skip(3).Select(c => c.Split(','))
+            new ModuleEquipSlots { target = gear.Gear }.Equip(int.Parse(words[2]), words.Skip(3).Select(c => c.Split(','))
                 .Select(c => (int.Parse(c[0]), int.Parse(c[1]))).ToArray());
             break;
         case "unequip":
-            slots.Unequip(int.Parse(words[2]));
+            new ModuleEquipSlots { target = gear.Gear }.Unequip(int.Parse(words[2]));
             break;
         case "start":
             mission.OnNetworkSpawn();
