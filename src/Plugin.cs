@@ -30,11 +30,11 @@ public class Plugin : BaseUnityPlugin
 
     private sealed class ItemRecord
     {
-        /// <summary>
-        /// Null means the grid was not read this run, and ScaledXp then counts it as it is now.
-        /// </summary>
-        public int? LastRunEmptyRegion;  // Last shape counted this run, if the grid got read.
-        public int XpGranted;            // XP already handed out this run.
+        // Last shape counted this run. Null means the grid was not read this run, and ScaledXp
+        // then counts it as it is now.
+        public int? LastRunEmptyRegion;
+        // XP already handed out this run.
+        public int XpGranted;
     }
 
     private void Awake()

@@ -105,9 +105,9 @@ internal static class UpgradeLookupIndex
         if (searchOnlyIds.Contains(id))
             return;
 
-        // A true result means an earlier instance had this ID. Both are dropped, so the index
-        // never answers for a duplicated ID.
-        if (slots.Remove(id))                 // Second instance found: search from now on
+        // A true result means an earlier instance had this ID. Both are dropped and the ID is
+        // left to the search from now on, so the index never answers for a duplicated ID.
+        if (slots.Remove(id))
             searchOnlyIds.Add(id);
         else
             slots[id] = new Slot(instance, key, infoIndex, instanceIndex);
